@@ -162,7 +162,6 @@ test_launcher_starts_private_game() {
 
 passed=0 failed=0
 for name in $(declare -F | sed -n 's/^declare -f \(test_.*\)/\1/p'); do
-    unset package
     if ("$name"); then passed=$((passed + 1)); echo "ok   $name"
     else failed=$((failed + 1)); echo "FAIL $name"; fi
 done
