@@ -17,6 +17,7 @@ OVERLAY=$(constant Overlay) CONFIG=$(constant Config) STATE=$(constant State)
 sha() { sha256sum "$1" | cut -c1-64; }
 # entry KIND FILE RECORDED: one manifest or state line for FILE.
 entry() { printf '%s\t%s\t%s\n' "$1" "$(sha "$2")" "$3"; }
+base_entries() { entry base "$game/$GAME" "$GAME"; entry base "$game/$SCRIPT" "$SCRIPT"; }
 
 # A game folder holding only the two game files.
 new_game() {
@@ -30,7 +31,7 @@ new_package() {
     cp "$top/bin/Setup.exe" "$package/"
     echo launcher > "$package/patch/$LAUNCHER"
     echo overlay > "$package/patch/$(unix "$OVERLAY")"
-    { entry base "$game/$GAME" "$GAME"; entry base "$game/$SCRIPT" "$SCRIPT"
+    { base_entries
       entry file "$package/patch/$LAUNCHER" "$LAUNCHER"
       entry file "$package/patch/$(unix "$OVERLAY")" "$OVERLAY"; } > "$package/patch-manifest.tsv"
 }
@@ -44,12 +45,11 @@ installed_game() {
     printf '#!/bin/sh\npwd > started\n' > "$game/$(unix "$PRIVATE_GAME")"
     chmod +x "$game/$(unix "$PRIVATE_GAME")"
     printf '[overlay]\r\nhotkey=88\r\n' > "$game/$(unix "$CONFIG")"
-    { entry base "$game/$GAME" "$GAME"; entry base "$game/$SCRIPT" "$SCRIPT"
+    { base_entries
       entry file "$game/$LAUNCHER" "$LAUNCHER"
       entry file "$game/$(unix "$OVERLAY")" "$OVERLAY"
       entry file "$game/$(unix "$PRIVATE_GAME")" "$PRIVATE_GAME"
-      entry config "$game/$(unix "$CONFIG")" "$CONFIG"; } > "$work/state"
-    mv "$work/state" "$game/$(unix "$STATE")"
+      entry config "$game/$(unix "$CONFIG")" "$CONFIG"; } > "$game/$(unix "$STATE")"
 }
 
 # setup ARGS: runs Setup.exe; out holds both output streams, rc the exit code.
