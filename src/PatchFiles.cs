@@ -53,12 +53,10 @@ internal static class PatchFiles {
     /// can tell whether the config was edited.
     /// </summary>
     private sealed class Inventory {
-        internal readonly System.Collections.Generic.Dictionary<string,
-            System.Collections.Generic.List<string>> Baseline
-            = new System.Collections.Generic.Dictionary<string,
-                System.Collections.Generic.List<string>>(StringComparer.OrdinalIgnoreCase);
-        internal readonly System.Collections.Generic.Dictionary<string, string> Files
-            = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        internal readonly Dictionary<string, List<string>> Baseline
+            = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        internal readonly Dictionary<string, string> Files
+            = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         internal string OriginalConfigHash;
     }
 
@@ -159,8 +157,7 @@ internal static class PatchFiles {
     /// A file passes if its hash matches any accepted hash for that name.
     /// </summary>
     private static void ValidateBase(string root, Inventory inventory) {
-        foreach (System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<string>> pair
-                in inventory.Baseline) {
+        foreach (KeyValuePair<string, List<string>> pair in inventory.Baseline) {
             string path = At(root, pair.Key);
             if (!File.Exists(path) || !pair.Value.Contains(Digest(path)))
                 throw new IOException("不支持此游戏版本，或原文件已被替换：" + pair.Key);
@@ -178,11 +175,10 @@ internal static class PatchFiles {
     /// </summary>
     private static void WriteInventory(string root, Inventory inventory) {
         StringBuilder lines = new StringBuilder();
-        foreach (System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<string>> pair
-                in inventory.Baseline)
+        foreach (KeyValuePair<string, List<string>> pair in inventory.Baseline)
             foreach (string hash in pair.Value)
                 lines.Append("base\t").Append(hash).Append('\t').AppendLine(pair.Key);
-        foreach (System.Collections.Generic.KeyValuePair<string, string> pair in inventory.Files)
+        foreach (KeyValuePair<string, string> pair in inventory.Files)
             lines.Append("file\t").Append(pair.Value).Append('\t').AppendLine(pair.Key);
         lines.Append("config\t").Append(inventory.OriginalConfigHash).Append('\t').AppendLine(Config);
         File.WriteAllText(At(root, State), lines.ToString(), Utf8);
@@ -290,9 +286,9 @@ internal static class PatchFiles {
         ValidateBase(root, inventory);
         string stage = Temporary(root);
         bool movedPrivateGame = false;
-        System.Collections.Generic.List<string> stagedPatchFiles = new System.Collections.Generic.List<string>();
+        List<string> stagedPatchFiles = new List<string>();
         try {
-            foreach (System.Collections.Generic.KeyValuePair<string, string> pair in inventory.Files) {
+            foreach (KeyValuePair<string, string> pair in inventory.Files) {
                 string source = At(package, @"patch\" + pair.Key);
                 // The source is hashed before the copy and the destination after it.
                 CheckFile(source, pair.Value, pair.Key);
@@ -364,7 +360,7 @@ internal static class PatchFiles {
     private static void CheckLocked(string root) {
         Inventory inventory = ReadInventory(At(root, State), true);
         ValidateBase(root, inventory);
-        foreach (System.Collections.Generic.KeyValuePair<string, string> pair in inventory.Files)
+        foreach (KeyValuePair<string, string> pair in inventory.Files)
             CheckFile(At(root, pair.Key), pair.Value, pair.Key);
     }
 
@@ -443,7 +439,7 @@ internal static class PatchFiles {
         // stay. A failure here keeps the backup folder and reports it instead of failing the
         // uninstall.
         try {
-            foreach (System.Collections.Generic.KeyValuePair<string, string> pair in inventory.Files)
+            foreach (KeyValuePair<string, string> pair in inventory.Files)
                 RemoveUnchanged(backup, pair.Key, pair.Value);
             RemoveUnchanged(backup, Config, inventory.OriginalConfigHash);
             File.Delete(At(backup, State));
