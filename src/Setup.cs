@@ -138,8 +138,8 @@ internal sealed class Setup : Form {
     /// </summary>
     private static string FindGame(string location) {
         for (DirectoryInfo folder = new DirectoryInfo(location); folder != null; folder = folder.Parent)
-            if (File.Exists(Path.Combine(folder.FullName, "iroseka_HD.exe")) &&
-                File.Exists(Path.Combine(folder.FullName, "iroseka.hcb")))
+            if (File.Exists(Path.Combine(folder.FullName, PatchFiles.Game)) &&
+                File.Exists(Path.Combine(folder.FullName, PatchFiles.GameScript)))
                 return folder.FullName;
         return null;
     }
