@@ -47,7 +47,7 @@ internal sealed class Setup : Form {
         layout.Controls.Add(directory, 1, 0);
         browse.Text = "浏览…";
         browse.Anchor = AnchorStyles.Left | AnchorStyles.Right;
-        browse.Click += new EventHandler(Browse);
+        browse.Click += Browse;
         layout.Controls.Add(browse, 2, 0);
 
         layout.Controls.Add(Caption("日文原文热键"), 0, 1);
@@ -58,7 +58,7 @@ internal sealed class Setup : Form {
         key.Anchor = AnchorStyles.Left;
         // The box is read-only, and the key comes from KeyDown, so the virtual key code is stored
         // rather than a typed character.
-        key.KeyDown += new KeyEventHandler(CaptureKey);
+        key.KeyDown += CaptureKey;
         layout.Controls.Add(key, 1, 1);
 
         FlowLayoutPanel actions = new FlowLayoutPanel {
