@@ -285,7 +285,7 @@ internal static class PatchFiles {
         Inventory inventory = ReadInventory(At(package, "patch-manifest.tsv"), false);
         ValidateBase(root, inventory);
         string stage = Temporary(root);
-        bool movedPrivateGame = false;
+        bool movedPrivate = false;
         List<string> stagedPatchFiles = new List<string>();
         try {
             foreach (KeyValuePair<string, string> pair in inventory.Files) {
@@ -322,13 +322,13 @@ internal static class PatchFiles {
             MoveAfterRelease(delegate {
                 Directory.Move(At(stage, Private), finalPrivate);
             });
-            movedPrivateGame = true;
+            movedPrivate = true;
             MoveAfterRelease(delegate {
                 File.Move(At(stage, Launcher), finalLauncher);
             });
             return true;
         } catch {
-            if (movedPrivateGame) {
+            if (movedPrivate) {
                 MoveAfterRelease(delegate {
                     Directory.Move(finalPrivate, At(stage, Private));
                 });
@@ -397,11 +397,11 @@ internal static class PatchFiles {
         return false;
     }
 
-    internal static bool Uninstall(string directory, out string backup) {
+    internal static bool Uninstall(string directory, out string retained) {
         string root = Root(directory);
         using (Mutex mutex = Lock(root)) {
             try {
-                return UninstallLocked(root, out backup);
+                return UninstallLocked(root, out retained);
             } finally {
                 mutex.ReleaseMutex();
             }
